@@ -38,9 +38,7 @@ namespace Smacker {
 
 		Stream stream;      // Disk mode only
 		byte[] head;        // the header, tables and trees; the whole file in Memory mode
-		byte[] frame = Array.Empty<byte>();
-		long[] offsets;
-		int[] sizes;
+		long[] offsets;     // where each frame starts, and where the last one ends
 		int types, next;
 		bool smk4;
 		byte mask;
@@ -68,9 +66,14 @@ namespace Smacker {
 			return null;
 		}
 
+		byte[] Read(long at, long size) {
+			var bytes = new byte[size];
+			stream.Position = at;
+			return stream.Read(bytes, 0, bytes.Length) == size ? bytes : Array.Empty<byte>();
+		}
+
 		bool Load(bool memory) {
-			var h = head = new byte[memory ? stream.Length : Math.Min(stream.Length, 104)];
-			stream.Read(h, 0, h.Length);
+			var h = head = Read(0, memory ? stream.Length : Math.Min(stream.Length, 104));
 			var signature = h.Length < 104 ? "" : Encoding.ASCII.GetString(h, 0, 4);
 			if (signature != "SMK2" && signature != "SMK4") return Fail("invalid SMK signature");
 			smk4 = signature == "SMK4";
@@ -90,19 +93,11 @@ namespace Smacker {
 			var end = 104 + count * 5 + U32(h, 52);
 			if (end > stream.Length) return Fail("file too short for its tables");
 			types = (int)(104 + count * 4);
-			if (!memory) {
-				h = head = new byte[end];
-				stream.Position = 0;
-				stream.Read(h, 0, h.Length);
-			}
-			offsets = new long[FrameCount];
-			sizes = new int[FrameCount];
-			for (var i = 0; i < FrameCount; i++) {
-				offsets[i] = end;
-				sizes[i] = (int)(U32(h, 104 + i * 4) & ~3u);
-				end += sizes[i];
-			}
-			if (end > stream.Length) return Fail("file too short for its frames");
+			if (!memory) h = head = Read(0, end);
+			offsets = new long[FrameCount + 1];
+			offsets[0] = end;
+			for (var i = 0; i < FrameCount; i++) offsets[i + 1] = offsets[i] + (U32(h, 104 + i * 4) & ~3u);
+			if (offsets[FrameCount] > stream.Length) return Fail("file too short for its frames");
 
 			var bs = new BitStream(h.AsSpan(types + (int)count, (int)U32(h, 52)));
 			if (!mmap.Build(ref bs, U32(h, 56)) || !mclr.Build(ref bs, U32(h, 60))
@@ -135,15 +130,9 @@ namespace Smacker {
 		}
 
 		bool Decode(int i) {
-			Memory<byte> data;
-			if (stream == null) {
-				data = head.AsMemory((int)offsets[i], sizes[i]);
-			} else {
-				if (frame.Length < sizes[i]) frame = new byte[sizes[i]];
-				stream.Position = offsets[i];
-				if (stream.Read(frame, 0, sizes[i]) != sizes[i]) return Fail($"failed to read frame {i}");
-				data = frame.AsMemory(0, sizes[i]);
-			}
+			var size = (int)(offsets[i + 1] - offsets[i]);
+			var data = stream == null ? head.AsMemory((int)offsets[i], size) : Read(offsets[i], size);
+			if (data.Length < size) return Fail($"failed to read frame {i}");
 			var f = data.Span;
 			var at = 0;
 			var flags = head[types + i];
@@ -155,7 +144,7 @@ namespace Smacker {
 			}
 			for (var k = 0; k < 7; k++) {
 				if ((flags & (2 << k)) == 0) continue;
-				var size = at + 4 <= f.Length ? (int)U32(f, at) : 0;
+				size = at + 4 <= f.Length ? (int)U32(f, at) : 0;
 				if (size < 4 || size > f.Length - at) return Fail($"bad audio chunk size in frame {i}");
 				if ((mask & (1 << k)) != 0 && !DecodeAudio(k, data.Slice(at + 4, size - 4))) return false;
 				at += size;
@@ -167,22 +156,21 @@ namespace Smacker {
 			Span<byte> old = stackalloc byte[768];
 			Palette.CopyTo(old);
 			for (int c = 0, at = 0; c < 256;) {
-				if (at >= s.Length) return Fail("palette chunk ran out of data");
-				int b = s[at++], n = (b & 0x3F) + 1;
-				if ((b & 0x80) != 0) {
-					c += (b & 0x7F) + 1;
-				} else if ((b & 0x40) != 0) {
-					if (at >= s.Length || c + n > 256 || s[at] + n > 256) return Fail("bad palette copy");
+				int b = at < s.Length ? s[at++] : -1, n = (b & 0x3F) + 1;
+				if (b >= 0x80) {
+					c += b - 0x7F;
+				} else if (b >= 0x40 && at < s.Length && c + n <= 256 && s[at] + n <= 256) {
 					old.Slice(s[at++] * 3, n * 3).CopyTo(Palette.AsSpan(c * 3));
 					c += n;
-				} else {
-					if (at + 2 > s.Length) return Fail("palette chunk ran out of data");
+				} else if (b >= 0 && b < 0x40 && at + 2 <= s.Length) {
 					// 6-bit levels are stretched to 8 bits.
 					for (var j = 0; j < 3; j++) {
-						var v = (j == 0 ? b : s[at++]) & 0x3F;
+						var v = j == 0 ? b : s[at++] & 0x3F;
 						Palette[c * 3 + j] = (byte)(v << 2 | v >> 4);
 					}
 					c++;
+				} else {
+					return Fail("bad palette chunk");
 				}
 			}
 			return true;
