@@ -63,9 +63,15 @@ namespace UnityEngine {
 	public sealed class AudioClip : Object {
 		float[] data;
 		public int frequency { get; private set; }
+		public int samples { get; private set; }
 
 		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-			new AudioClip { name = name, frequency = frequency, data = new float[lengthSamples * channels] };
+			new AudioClip { name = name, frequency = frequency, samples = lengthSamples, data = new float[lengthSamples * channels] };
+
+		public bool GetData(float[] data, int offsetSamples) {
+			Array.Copy(this.data, offsetSamples, data, 0, data.Length);
+			return true;
+		}
 
 		public bool SetData(float[] data, int offsetSamples) {
 			Array.Copy(data, 0, this.data, offsetSamples, data.Length);

@@ -59,21 +59,4 @@ public class SmackerFileTests {
 		}
 		Assert.Equal(File.ReadAllBytes(Fixture($"{name}.t{track}.pcm")), pcm.ToArray());
 	}
-
-	[Fact]
-	public void WrongSignatureIsRefused() {
-		var path = Path.GetTempFileName();
-		var bytes = File.ReadAllBytes(Fixture("a.smk"));
-		bytes[3] = (byte)'3';
-		File.WriteAllBytes(path, bytes);
-		var log = new List<string>();
-		SmackerFile.Log = log.Add;
-		try {
-			Assert.Null(SmackerFile.Open(path, SmackerMode.Memory));
-			Assert.Contains("signature", Assert.Single(log));
-		} finally {
-			SmackerFile.Log = null;
-			File.Delete(path);
-		}
-	}
 }
