@@ -43,7 +43,6 @@ namespace Smacker {
 		bool smk4;
 		byte mask;
 		byte[] video;
-		readonly byte[][] pcm = new byte[7][];
 		readonly Memory<byte>[] audio = new Memory<byte>[7];
 		readonly Huff16 mmap = new Huff16(), mclr = new Huff16(), full = new Huff16(), type = new Huff16();
 
@@ -86,18 +85,18 @@ namespace Smacker {
 			YScale = (flags & 4) != 0 ? SmackerYScale.Double : (flags & 2) != 0 ? SmackerYScale.Interlace : SmackerYScale.None;
 			for (var i = 0; i < 7; i++) AudioTracks[i] = new SmackerAudioTrack(U32(h, 72 + i * 4));
 			if (Width < 1 || Height < 1 || FrameCount < 1 || (Width + 3L) * (Height + 3L) > int.MaxValue)
-				return Fail($"illegal size {Width}x{Height}, {FrameCount} frames");
+				return Fail("illegal size");
 
 			// The ring frame has its entries in both tables.
 			var count = FrameCount + (flags & 1);
 			var end = 104 + count * 5 + U32(h, 52);
-			if (end > stream.Length) return Fail("file too short for its tables");
+			if (end > stream.Length) return Fail("file too short");
 			types = (int)(104 + count * 4);
 			if (!memory) h = head = Read(0, end);
 			offsets = new long[FrameCount + 1];
 			offsets[0] = end;
 			for (var i = 0; i < FrameCount; i++) offsets[i + 1] = offsets[i] + (U32(h, 104 + i * 4) & ~3u);
-			if (offsets[FrameCount] > stream.Length) return Fail("file too short for its frames");
+			if (offsets[FrameCount] > stream.Length) return Fail("file too short");
 
 			var bs = new BitStream(h.AsSpan(types + (int)count, (int)U32(h, 52)));
 			if (!mmap.Build(ref bs, U32(h, 56)) || !mclr.Build(ref bs, U32(h, 60))
@@ -182,6 +181,7 @@ namespace Smacker {
 			if (track.Compression != SmackerAudioCompression.Dpcm) return true;
 			var s = data.Span;
 			var size = s.Length >= 4 ? U32(s, 0) : uint.MaxValue;
+			// The header gives each track's largest decoded size.
 			if (size > U32(head, 24 + k * 4)) return Fail($"bad DPCM size in track {k}");
 			var bs = new BitStream(s.Slice(4));
 			if (bs.Read1() != 1) return true;
@@ -194,7 +194,7 @@ namespace Smacker {
 			for (var c = channels - 1; c >= 0; c--)
 				prev[c] = bytes == 2 ? bs.Read8() << 8 | bs.Read8() : bs.Read8();
 			var err = prev[0] | prev[1];
-			var buf = pcm[k] ??= new byte[U32(head, 24 + k * 4)];
+			var buf = new byte[size];
 			var o = 0;
 			for (var n = 0; o + bytes <= size; n++) {
 				var c = n % channels;

@@ -3,7 +3,6 @@ using System;
 using Unity.Collections;
 
 namespace Unity.Collections {
-	/// <summary>A view over an array that the engine owns.</summary>
 	public struct NativeArray<T> where T : struct {
 		readonly T[] items;
 		public NativeArray(T[] items) => this.items = items;
@@ -55,7 +54,7 @@ namespace UnityEngine {
 			pixels = new Color32[width * height];
 		}
 
-		/// <summary>Rows from the bottom up, as the engine stores them; only RGBA32 as Color32.</summary>
+		// Only RGBA32, read as Color32.
 		public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct => new NativeArray<T>((T[])(object)pixels);
 		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) {}
 	}
@@ -64,9 +63,10 @@ namespace UnityEngine {
 		float[] data;
 		public int frequency { get; private set; }
 		public int samples { get; private set; }
+		public int channels { get; private set; }
 
 		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-			new AudioClip { name = name, frequency = frequency, samples = lengthSamples, data = new float[lengthSamples * channels] };
+			new AudioClip { name = name, frequency = frequency, samples = lengthSamples, channels = channels, data = new float[lengthSamples * channels] };
 
 		public bool GetData(float[] data, int offsetSamples) {
 			Array.Copy(this.data, offsetSamples, data, 0, data.Length);

@@ -18,8 +18,7 @@ public class SmackerPlayerTests {
 		for (var y = 0; y < texture.height; y++)
 			for (var x = 0; x < file.Width; x++) {
 				var i = video[768 + y / scale * file.Width + x] * 3;
-				var black = file.YScale == SmackerYScale.Interlace && y % 2 == 1;
-				var want = black ? new Color32(0, 0, 0, 255) : new Color32(video[i], video[i + 1], video[i + 2], 255);
+				var want = file.YScale == SmackerYScale.Interlace && y % 2 == 1 ? new Color32(0, 0, 0, 255) : new Color32(video[i], video[i + 1], video[i + 2], 255);
 				Assert.Equal(want, pixels[(texture.height - 1 - y) * file.Width + x]);
 			}
 	}
